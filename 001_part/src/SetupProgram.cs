@@ -12,7 +12,7 @@ using System.Windows.Forms;
 
 internal static class SetupProgram
 {
-	internal const string PackageHash = "E31291FC2CBF8EAD6AD22DEF2977D44324D9BF457DB469023B0C067FBAECFE9A";
+	internal const string PackageHash = "6CCDC9DEE3F65628803222998F575048D1BE696805EC93458D7FA65A2B3E249F";
 	internal static readonly string Log = Path.Combine(
 		Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),
 		"CastScreen", "Setup.log");

@@ -117,6 +117,8 @@ internal static class Vlc
 
 internal sealed class VideoFrame:IDisposable
 {
+    // libvlc_state_t values of libVLC 3, as libvlc_media_player_get_state returns them.
+    internal const int StatePlaying=3,StateEnded=6,StateError=7;
     private readonly System.Windows.Threading.Dispatcher ui;
     private readonly Action<BitmapSource,bool> frame;private readonly Action<string> failed;
     private readonly Vlc.LockCb lockCb;private readonly Vlc.UnlockCb unlockCb;

@@ -4,6 +4,8 @@ using System.Runtime.InteropServices;
 
 internal static class Native
 {
+  internal const uint SWP_NOSIZE=0x0001,SWP_NOMOVE=0x0002,SWP_NOZORDER=0x0004,SWP_NOACTIVATE=0x0010,SWP_SHOWWINDOW=0x0040,SWP_NOOWNERZORDER=0x0200;
+  internal const int SW_HIDE=0;
   internal delegate bool MonitorCallback(IntPtr monitor,IntPtr dc,IntPtr rect,IntPtr data);
   /// <summary>
   /// Field order matches the Win32 RECT layout; Right and Bottom are edges, not width and height.

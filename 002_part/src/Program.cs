@@ -66,8 +66,9 @@ internal static class Program
         // the full path is passed because the host may have another working directory.
         if(!Send("show",args[1],path,false))RunHost(false,new string[]{"show",args[1],path});return;
       }
-      // Any unrecognised or missing argument starts a host.
-      RunHost(false,null);
+      // Any unrecognised or missing argument asks a running host to open its control panels, and
+      // starts a host only when none answers.
+      if(!Send("panels","","",false))RunHost(false,new string[]{"panels","",""});
     }
     catch(Exception exception)
     {
