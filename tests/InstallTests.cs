@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
-using System.Linq;
 using Xunit;
 
 // Windows Forms under Mono is single-threaded, and the install tests change the working folder.
@@ -34,9 +33,15 @@ public class InstallTests
         Directory.CreateDirectory(Path.GetDirectoryName(powershell));
         File.WriteAllText(powershell, "#!/bin/sh\n" + commands + "\n");
         Process.Start("chmod", "+x \"" + powershell + "\"").WaitForExit();
+        return InstallFrom(folder);
+    }
+
+    // Runs the install from the given working folder and returns its progress as value|text.
+    private static List<string> InstallFrom(string folder)
+    {
         Environment.CurrentDirectory = folder;
         List<string> steps = new List<string>();
-        SetupProgram.Install(false, false, (value, text) => steps.Add(value + "|" + text));
+        SetupProgram.Install(true, true, (value, text) => steps.Add(value + "|" + text));
         return steps;
     }
 
@@ -44,9 +49,7 @@ public class InstallTests
     public void InstallRunsTheScriptStepsAndRemovesItsFolder()
     {
         string[] before = Leftovers();
-        Environment.CurrentDirectory = Stubs;
-        List<string> steps = new List<string>();
-        SetupProgram.Install(true, true, (value, text) => steps.Add(value + "|" + text));
+        List<string> steps = InstallFrom(Stubs);
         Assert.Equal(new[]
         {
             "0|Extracting installation files...",
