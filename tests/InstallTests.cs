@@ -96,6 +96,7 @@ public class InstallTests
     [Fact]
     public void FailedScriptRaisesItsOutputAndRemovesTheFolder()
     {
+        SetupLanguage.Thai = false;
         string[] before = Leftovers();
         Exception error = Assert.ThrowsAny<Exception>(
             () => InstallWith("echo 'PROGRESS|20|Step'\necho 'Access denied' >&2\nexit 3"));

@@ -407,7 +407,9 @@ sealed class Host : IDisposable
 
     internal void TestDisconnect(string file)
     {
-        var log = Path.Combine(Directory.GetCurrentDirectory(), "work", "disconnect-test.txt");
+        var dir = Path.Combine(Directory.GetCurrentDirectory(), "work");
+        Directory.CreateDirectory(dir);
+        var log = Path.Combine(dir, "disconnect-test.txt");
         File.WriteAllText(log, "");
         var gate = new object();
         Stage.Diagnostic = s => { lock (gate) File.AppendAllText(log, DateTime.Now.ToString("HH:mm:ss.fff") + " " + s + "\n"); };
