@@ -127,7 +127,7 @@ internal sealed class VideoFrame:IDisposable
     private int width,height,pitch,queued;
     private int total,presented,signature;
     private volatile bool disposed;
-    private readonly object gate=new object();
+    private readonly SemaphoreSlim gate=new SemaphoreSlim(1,1);
     private readonly object nativeGate=new object();
     private bool first=true,requestedPause;
     internal readonly System.Diagnostics.Stopwatch Loading=System.Diagnostics.Stopwatch.StartNew();
@@ -182,7 +182,8 @@ internal sealed class VideoFrame:IDisposable
     private uint Setup(ref nint opaque,nint chroma,ref uint w,ref uint h,nint pitches,nint lines)
     {
         Stage.Diagnostic("video-format="+w+"x"+h);
-        lock(gate)
+        gate.Wait();
+        try
         {
             // Each row is padded to a 32-byte multiple of 4-byte pixels. A width of 1001 gives
             // 4004 bytes, rounded up to 4032. Width and height are clamped to at least 1 so the
@@ -202,16 +203,18 @@ internal sealed class VideoFrame:IDisposable
             Marshal.WriteInt32(pitches,pitch);Marshal.WriteInt32(lines,height);bitmap=null;
             return 1;
         }
+        finally{gate.Release();}
     }
     private nint Lock(nint opaque,nint planes)
     {
         // The gate stays held from Lock until Unlock while the decoder writes into pixels. Setup,
-        // the UI copy and Dispose therefore never see a half-written or freed buffer.
-        System.Threading.Monitor.Enter(gate); // released in Unlock
+        // the UI copy and Dispose therefore never see a half-written or freed buffer. The gate is a
+        // semaphore because libVLC may call Unlock on another thread than Lock.
+        gate.Wait(); // released in Unlock
         Marshal.WriteIntPtr(planes,pixels);
         return IntPtr.Zero;
     }
-    private void Unlock(nint opaque,nint picture,nint planes){System.Threading.Monitor.Exit(gate);}
+    private void Unlock(nint opaque,nint picture,nint planes){gate.Release();}
     private void Display(nint opaque,nint picture)
     {
         Interlocked.Increment(ref total);
@@ -224,7 +227,8 @@ internal sealed class VideoFrame:IDisposable
             {
                 if(disposed) return;
                 BitmapSource next;bool initial;
-                lock(gate)
+                gate.Wait();
+                try
                 {
                     if(pixels==IntPtr.Zero)return;
                     // Setup sets bitmap to null whenever the format changes, so the bitmap is
@@ -245,6 +249,7 @@ internal sealed class VideoFrame:IDisposable
                     initial=first;first=false;
                     next=bitmap;
                 }
+                finally{gate.Release();}
                 frame(next,initial);
                 Interlocked.Increment(ref presented);
             }
@@ -279,7 +284,7 @@ internal sealed class VideoFrame:IDisposable
                 if(player!=IntPtr.Zero){Vlc.libvlc_media_player_stop(player);Vlc.libvlc_media_player_release(player);player=IntPtr.Zero;}
                 // The buffer is freed under gate so that no Lock or UI copy is using it. pixels is
                 // zeroed so the UI callback skips drawing.
-                lock(gate){if(allocation!=IntPtr.Zero){Marshal.FreeHGlobal(allocation);allocation=pixels=IntPtr.Zero;}}
+                gate.Wait();try{if(allocation!=IntPtr.Zero){Marshal.FreeHGlobal(allocation);allocation=pixels=IntPtr.Zero;}}finally{gate.Release();}
                 GC.KeepAlive(this);
             }
         });
