@@ -1,22 +1,18 @@
 using System;
 using System.ComponentModel;
 using System.Diagnostics;
-using System.Drawing;
 using System.IO;
 using System.Runtime.InteropServices;
 using System.Text;
-using System.Reflection.Emit;
 using System.Threading;
 using System.Threading.Tasks;
 using System.Windows;
-using System.Windows.Controls;
-using System.Windows.Interop;
 using System.Windows.Media;
 using System.Windows.Media.Imaging;
 
 internal static class Vlc
 {
-    private const string D = "libvlc.dll";
+    private const string LibVlc = "libvlc.dll";
     [UnmanagedFunctionPointer(CallingConvention.Cdecl)] internal delegate nint LockCb(nint o,nint planes);
     [UnmanagedFunctionPointer(CallingConvention.Cdecl)] internal delegate void UnlockCb(nint o,nint picture,nint planes);
     [UnmanagedFunctionPointer(CallingConvention.Cdecl)] internal delegate void DisplayCb(nint o,nint picture);
@@ -25,23 +21,23 @@ internal static class Vlc
     [DllImport("kernel32.dll",CharSet=CharSet.Unicode)] static extern bool SetDllDirectory(string p);
     [DllImport("kernel32.dll",CharSet=CharSet.Unicode,SetLastError=true)] static extern nint LoadLibraryEx(string path,nint reserved,uint flags);
     [DllImport("kernel32.dll")] static extern uint SetErrorMode(uint mode);
-    [DllImport(D,CallingConvention=CallingConvention.Cdecl)] internal static extern nint libvlc_new(int n,nint a);
-    [DllImport(D,CallingConvention=CallingConvention.Cdecl)] internal static extern nint libvlc_media_new_path(nint p,byte[] path);
-    [DllImport(D,CallingConvention=CallingConvention.Cdecl)] internal static extern void libvlc_media_release(nint p);
-    [DllImport(D,CallingConvention=CallingConvention.Cdecl)] internal static extern nint libvlc_media_player_new_from_media(nint p);
-    [DllImport(D,CallingConvention=CallingConvention.Cdecl)] internal static extern int libvlc_media_player_play(nint p);
-    [DllImport(D,CallingConvention=CallingConvention.Cdecl)] internal static extern void libvlc_media_player_stop(nint p);
-    [DllImport(D,CallingConvention=CallingConvention.Cdecl)] internal static extern void libvlc_media_player_release(nint p);
-    [DllImport(D,CallingConvention=CallingConvention.Cdecl)] internal static extern void libvlc_media_player_set_pause(nint p,int v);
-    [DllImport(D,CallingConvention=CallingConvention.Cdecl)] internal static extern int libvlc_audio_set_volume(nint p,int v);
-    [DllImport(D,CallingConvention=CallingConvention.Cdecl)] internal static extern int libvlc_audio_get_volume(nint p);
-    [DllImport(D,CallingConvention=CallingConvention.Cdecl)] internal static extern long libvlc_media_player_get_time(nint p);
-    [DllImport(D,CallingConvention=CallingConvention.Cdecl)] internal static extern long libvlc_media_player_get_length(nint p);
-    [DllImport(D,CallingConvention=CallingConvention.Cdecl)] internal static extern int libvlc_media_player_get_state(nint p);
-    [DllImport(D,CallingConvention=CallingConvention.Cdecl)] internal static extern int libvlc_media_player_is_seekable(nint p);
-    [DllImport(D,CallingConvention=CallingConvention.Cdecl)] internal static extern void libvlc_media_player_set_time(nint p,long t);
-    [DllImport(D,CallingConvention=CallingConvention.Cdecl)] internal static extern void libvlc_video_set_callbacks(nint p,LockCb l,UnlockCb u,DisplayCb d,nint o);
-    [DllImport(D,CallingConvention=CallingConvention.Cdecl)] internal static extern void libvlc_video_set_format_callbacks(nint p,SetupCb s,CleanupCb c);
+    [DllImport(LibVlc,CallingConvention=CallingConvention.Cdecl)] internal static extern nint libvlc_new(int n,nint a);
+    [DllImport(LibVlc,CallingConvention=CallingConvention.Cdecl)] internal static extern nint libvlc_media_new_path(nint p,byte[] path);
+    [DllImport(LibVlc,CallingConvention=CallingConvention.Cdecl)] internal static extern void libvlc_media_release(nint p);
+    [DllImport(LibVlc,CallingConvention=CallingConvention.Cdecl)] internal static extern nint libvlc_media_player_new_from_media(nint p);
+    [DllImport(LibVlc,CallingConvention=CallingConvention.Cdecl)] internal static extern int libvlc_media_player_play(nint p);
+    [DllImport(LibVlc,CallingConvention=CallingConvention.Cdecl)] internal static extern void libvlc_media_player_stop(nint p);
+    [DllImport(LibVlc,CallingConvention=CallingConvention.Cdecl)] internal static extern void libvlc_media_player_release(nint p);
+    [DllImport(LibVlc,CallingConvention=CallingConvention.Cdecl)] internal static extern void libvlc_media_player_set_pause(nint p,int v);
+    [DllImport(LibVlc,CallingConvention=CallingConvention.Cdecl)] internal static extern int libvlc_audio_set_volume(nint p,int v);
+    [DllImport(LibVlc,CallingConvention=CallingConvention.Cdecl)] internal static extern int libvlc_audio_get_volume(nint p);
+    [DllImport(LibVlc,CallingConvention=CallingConvention.Cdecl)] internal static extern long libvlc_media_player_get_time(nint p);
+    [DllImport(LibVlc,CallingConvention=CallingConvention.Cdecl)] internal static extern long libvlc_media_player_get_length(nint p);
+    [DllImport(LibVlc,CallingConvention=CallingConvention.Cdecl)] internal static extern int libvlc_media_player_get_state(nint p);
+    [DllImport(LibVlc,CallingConvention=CallingConvention.Cdecl)] internal static extern int libvlc_media_player_is_seekable(nint p);
+    [DllImport(LibVlc,CallingConvention=CallingConvention.Cdecl)] internal static extern void libvlc_media_player_set_time(nint p,long t);
+    [DllImport(LibVlc,CallingConvention=CallingConvention.Cdecl)] internal static extern void libvlc_video_set_callbacks(nint p,LockCb l,UnlockCb u,DisplayCb d,nint o);
+    [DllImport(LibVlc,CallingConvention=CallingConvention.Cdecl)] internal static extern void libvlc_video_set_format_callbacks(nint p,SetupCb s,CleanupCb c);
     /// <summary>
     /// Lazy makes libvlc_new run at most once. Every player awaits the same task, and a failed
     /// start stays failed for the lifetime of the process.
@@ -57,7 +53,7 @@ internal static class Vlc
         SetErrorMode(oldMode|0x8001);
         SetDllDirectory(dir);
         Environment.SetEnvironmentVariable("VLC_PLUGIN_PATH",Path.Combine(dir,"plugins"));
-        foreach(string name in new[]{"libvlccore.dll",D})
+        foreach(string name in new[]{"libvlccore.dll",LibVlc})
         {
             Stage.Diagnostic("load-native "+name);
             // libvlccore is loaded first because libvlc depends on it. If the first load fails,
@@ -79,7 +75,7 @@ internal static class Vlc
     {
         Stage.Diagnostic("vlc-init-start");
         string dir=Path.Combine(AppDomain.CurrentDomain.BaseDirectory,"vlc");
-        if(!File.Exists(Path.Combine(dir,D))) throw new Exception("ไม่พบตัวเล่น VLC กรุณาแตก ZIP ทั้งโฟลเดอร์");
+        if(!File.Exists(Path.Combine(dir,LibVlc))) throw new Exception("ไม่พบตัวเล่น VLC กรุณาแตก ZIP ทั้งโฟลเดอร์");
         string[] args={"--quiet","--no-video-title-show","--no-osd","--no-sub-autodetect-file","--no-metadata-network-access","--file-caching=750",
             "--avcodec-hw=none",
             "--avcodec-threads=1",
@@ -96,12 +92,12 @@ internal static class Vlc
         }
         // This builds a native char* array for libvlc_new. Every copied string and the array
         // itself are freed in finally, whether the call succeeds or fails.
-        nint managed=Marshal.AllocHGlobal(args.Length*IntPtr.Size);
+        nint argv=Marshal.AllocHGlobal(args.Length*IntPtr.Size);
         nint[] copied=new nint[args.Length];
         try
         {
-            for(int i=0;i<args.Length;i++){copied[i]=Marshal.StringToHGlobalAnsi(args[i]);Marshal.WriteIntPtr(managed,i*IntPtr.Size,copied[i]);}
-            nint inst=libvlc_new(args.Length,managed);
+            for(int i=0;i<args.Length;i++){copied[i]=Marshal.StringToHGlobalAnsi(args[i]);Marshal.WriteIntPtr(argv,i*IntPtr.Size,copied[i]);}
+            nint inst=libvlc_new(args.Length,argv);
             if(inst==IntPtr.Zero) throw new Exception("เริ่ม VLC ไม่สำเร็จ");
             Stage.Diagnostic("vlc-init-ready");
             return inst;
@@ -110,7 +106,7 @@ internal static class Vlc
         {
             // Entries that were never filled stay zero and are skipped.
             foreach(nint p in copied) if(p!=IntPtr.Zero) Marshal.FreeHGlobal(p);
-            Marshal.FreeHGlobal(managed);
+            Marshal.FreeHGlobal(argv);
         }
     }
 }
@@ -130,7 +126,7 @@ internal sealed class VideoFrame:IDisposable
     private readonly SemaphoreSlim gate=new SemaphoreSlim(1,1);
     private readonly object nativeGate=new object();
     private bool first=true,requestedPause;
-    internal readonly System.Diagnostics.Stopwatch Loading=System.Diagnostics.Stopwatch.StartNew();
+    internal readonly Stopwatch Loading=Stopwatch.StartNew();
     private WriteableBitmap bitmap;
     internal VideoFrame(System.Windows.Threading.Dispatcher ui,Action<BitmapSource,bool> frame,Action<string> failed)
     {
@@ -159,7 +155,7 @@ internal sealed class VideoFrame:IDisposable
                     if(disposed) return;
                     // The path is passed as NUL-terminated UTF-8 bytes so non-ASCII file names
                     // reach libVLC intact.
-                    nint media=Vlc.libvlc_media_new_path(inst,System.Text.Encoding.UTF8.GetBytes(path+"\0"));
+                    nint media=Vlc.libvlc_media_new_path(inst,Encoding.UTF8.GetBytes(path+"\0"));
                     if(media==IntPtr.Zero) throw new Exception("เปิดไฟล์วิดีโอไม่ได้");
                     // The player keeps its own reference to the media, so the media handle is
                     // released right after creation, even if creation fails.
@@ -221,7 +217,7 @@ internal sealed class VideoFrame:IDisposable
         // Drop until presented. Explicitly coalesces queued bitmaps when the sender
         // paces faster than the WPF dispatcher instead of applying a delayed backlog.
         if(disposed || ui.HasShutdownStarted || Interlocked.Exchange(ref queued,1)!=0) return;
-        ui.BeginInvoke(System.Windows.Threading.DispatcherPriority.Render,(Action)(()=>
+        ui.BeginInvoke(System.Windows.Threading.DispatcherPriority.Render,()=>
         {
             try
             {
@@ -233,18 +229,18 @@ internal sealed class VideoFrame:IDisposable
                     if(pixels==IntPtr.Zero)return;
                     // Setup sets bitmap to null whenever the format changes, so the bitmap is
                     // rebuilt here at the new size.
-                    if(bitmap==null)bitmap=new WriteableBitmap(width,height,96,96,System.Windows.Media.PixelFormats.Bgr32,null);
-                    bitmap.WritePixels(new System.Windows.Int32Rect(0,0,width,height),pixels,pitch*height,pitch);
-                    int h=17;
+                    if(bitmap==null)bitmap=new WriteableBitmap(width,height,96,96,PixelFormats.Bgr32,null);
+                    bitmap.WritePixels(new Int32Rect(0,0,width,height),pixels,pitch*height,pitch);
+                    int hash=17;
                     // The signature hashes 256 sampled pixels of the current frame. Frames shows
                     // it, so a changing value indicates the picture is actually changing.
                     for(int n=0;n<256;n++)
                     {
                         // Coprime strides avoid aliasing with gradient phases.
                         int x=(n*73)%width,y=(n*37)%height;
-                        h=unchecked(h*31^Marshal.ReadInt32(pixels,y*pitch+x*4));
+                        hash=unchecked(hash*31^Marshal.ReadInt32(pixels,y*pitch+x*4));
                     }
-                    signature=h;
+                    signature=hash;
                     // Only the first presented frame is reported as initial to the frame callback.
                     initial=first;first=false;
                     next=bitmap;
@@ -254,7 +250,7 @@ internal sealed class VideoFrame:IDisposable
                 Interlocked.Increment(ref presented);
             }
             finally{Interlocked.Exchange(ref queued,0);}
-        }));
+        });
     }
     /// <summary>
     /// State, Time and Length return 0, and AudioLevel returns -1, when there is no player yet or
