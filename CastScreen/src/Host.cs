@@ -464,12 +464,12 @@ sealed class Host : IDisposable
                 if (Math.Abs(stage!.TestTime - time) > 150 || !stage.TestSuspended || stage.Output.IsVisible || !stage.Mini.IsVisible || !stage.TestRepeating)
                     throw new Exception("Pause state was not retained");
                 var h = new WindowInteropHelper(stage.Output).Handle;
-                // Flag 0x40 asks Windows to show the window. The output must stay hidden even when
-                // something outside the app tries to show it.
-                Native.SetWindowPos(h, IntPtr.Zero, 0, 0, 640, 360, 0x40);
+                // SWP_SHOWWINDOW asks Windows to show the window. The output must stay hidden even
+                // when something outside the app tries to show it.
+                Native.SetWindowPos(h, IntPtr.Zero, 0, 0, 640, 360, Native.SWP_SHOWWINDOW);
                 if (Native.IsWindowVisible(h)) throw new Exception("Native relocation exposed output");
                 Stage.Diagnostic("native-relocation-show-blocked");
-                stage.Render(Path.Combine(System.IO.Directory.GetCurrentDirectory(), "work", "v3-disconnected.png"));
+                stage.Render(Path.Combine(dir, "v3-disconnected.png"));
                 stage.Toggle();
                 if (!stage.TestSuspended) throw new Exception("Missing display allowed playback");
                 stage.TestShell();
@@ -483,7 +483,7 @@ sealed class Host : IDisposable
                 // Reconnecting must not resume by itself. Only the toggle in this step restarts
                 // playback.
                 if (stage!.Output.IsVisible || Math.Abs(stage.TestTime - time) > 150) throw new Exception("Reconnect automatically resumed");
-                stage.Render(Path.Combine(System.IO.Directory.GetCurrentDirectory(), "work", "v3-reconnected.png"));
+                stage.Render(Path.Combine(dir, "v3-reconnected.png"));
                 stage.Toggle();
                 at = DateTime.UtcNow;
                 step++;

@@ -98,7 +98,7 @@ sealed class Stage : IDisposable
             Background = Brushes.Black,
             Topmost = true,
             ShowInTaskbar = false, ShowActivated = false,
-            Cursor = System.Windows.Input.Cursors.None,
+            Cursor = Cursors.None,
             Content = canvas
         };
         Mini = new Window
@@ -116,9 +116,9 @@ sealed class Stage : IDisposable
             BorderBrush = new SolidColorBrush(Color.FromRgb(50, 86, 112)),
             Child = panel
         };
-        var title = new DockPanel { Margin = new Thickness(0, 0, 0, 8), Cursor = System.Windows.Input.Cursors.SizeAll };
+        var title = new DockPanel { Margin = new Thickness(0, 0, 0, 8), Cursor = Cursors.SizeAll };
         title.MouseLeftButtonDown += (s, e) => Mini.DragMove();
-        title.Children.Add(new System.Windows.Controls.Image
+        title.Children.Add(new Image
         {
             Source = new BitmapImage(new Uri(Path.Combine(Program.Base, "Assets", "Logo44.png"))),
             Width = 22, Height = 22, Margin = new Thickness(0, 0, 6, 0)
@@ -180,7 +180,7 @@ sealed class Stage : IDisposable
         audio.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto });
         audio.ColumnDefinitions.Add(new ColumnDefinition());
         Grid.SetColumn(audio, 3);
-        speaker = new TextBlock { FontFamily = new System.Windows.Media.FontFamily("Segoe MDL2 Assets"), FontSize = 12, Foreground = sub, VerticalAlignment = VerticalAlignment.Center };
+        speaker = new TextBlock { FontFamily = new FontFamily("Segoe MDL2 Assets"), FontSize = 12, Foreground = sub, VerticalAlignment = VerticalAlignment.Center };
         mute = new Button { Content = speaker, Width = 20, Padding = new Thickness(0), BorderThickness = new Thickness(0), Background = Brushes.Transparent, MinHeight = 28 };
         mute.Click += delegate { host.ToggleMute(); };
         Automation.SetName(mute, "เปิดหรือปิดเสียง CastScreen");
@@ -290,10 +290,10 @@ sealed class Stage : IDisposable
             if (suspended || !found)
             {
                 // SWP_HIDEWINDOW | SWP_NOACTIVATE | SWP_NOMOVE | SWP_NOSIZE
-                pos.Flags = (pos.Flags & ~Native.SWP_SHOWWINDOW) | 0x80u | 0x13;
+                pos.Flags = (pos.Flags & ~Native.SWP_SHOWWINDOW) | 0x80u | Native.SWP_NOACTIVATE | Native.SWP_NOMOVE | Native.SWP_NOSIZE;
                 Marshal.StructureToPtr(pos, l, false);
                 if (!suspended)
-                    Mini.Dispatcher.BeginInvoke(DispatcherPriority.Send, (Action)SuspendDisplay);
+                    Mini.Dispatcher.BeginInvoke(DispatcherPriority.Send, SuspendDisplay);
             }
             else if ((pos.Flags & 0x80u) == 0)
             {
@@ -532,7 +532,7 @@ sealed class Stage : IDisposable
             BitmapSource cached;
             if (Cache.TryGetValue(key, out cached)) return cached;
         }
-        int pixels;
+        int decodeWidth;
         using (FileStream fs = File.OpenRead(file))
         {
             var decoder = BitmapDecoder.Create(fs, BitmapCreateOptions.DelayCreation, BitmapCacheOption.None);
@@ -542,12 +542,12 @@ sealed class Stage : IDisposable
             // enlarged.
             double scale = Math.Min(1, Math.Min(1920.0 / frame.PixelWidth, 1080.0 / frame.PixelHeight));
             // The width is at least 1 so a very thin image still gets a valid decode width.
-            pixels = Math.Max(1, (int)(frame.PixelWidth * scale));
+            decodeWidth = Math.Max(1, (int)(frame.PixelWidth * scale));
         }
         var image = new BitmapImage();
         image.BeginInit();
         image.CacheOption = BitmapCacheOption.OnLoad;
-        image.DecodePixelWidth = pixels;
+        image.DecodePixelWidth = decodeWidth;
         image.UriSource = new Uri(file);
         image.EndInit();
         // Freezing lets a bitmap built on the worker thread be used on the UI thread and shared
@@ -656,7 +656,7 @@ sealed class Stage : IDisposable
                 (paused ? "Ⅱ พักวิดีโอ" : "● กำลังเล่นวิดีโอ");
         play.IsEnabled = video != null;
         seek.Visibility = clock.Visibility = video == null ?
-            System.Windows.Visibility.Collapsed : System.Windows.Visibility.Visible;
+            Visibility.Collapsed : Visibility.Visible;
         if (video != null)
         {
             int state = video.State;
